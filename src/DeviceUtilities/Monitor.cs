@@ -1,5 +1,4 @@
 using SafeGuard.Core.Utilities.Logging;
-using SafeGuard.Core.Utilities.Queue;
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;

@@ -6,7 +6,7 @@ using System.Linq;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
-using AzureBlobs = MellaZa.AccessBlob.Blob;
+using AzureBlobs = MellaZa.AzureBlobs;
 
 namespace MellaZa.Video
 {
@@ -268,7 +268,7 @@ namespace MellaZa.Video
             var url = await AzureBlobs.UploadBinaryFile(container:container,
                                                         source_filename:source_filename,
                                                         source_stream:null,
-                                                        target_filename:target_filename,
+                                                        blob_filename:target_filename,
                                                         data,
                                                         blobTransferCallback:blobTransferCallback);
 
@@ -287,7 +287,7 @@ namespace MellaZa.Video
             var url = await AzureBlobs.UploadBinaryFile(container: container,
                                                         source_filename: source_filename,
                                                         source_stream: source_stream,
-                                                        target_filename: target_filename,
+                                                        blob_filename: target_filename,
                                                         data,
                                                         blobTransferCallback: blobTransferCallback);
 
@@ -377,7 +377,7 @@ namespace MellaZa.Video
         {
             var container = await GetContainer(container_name);
             return await AzureBlobs.DownloadBinaryFile(container: container,
-                                                       source_filename: source_filename,
+                                                       blob_filename: source_filename,
                                                        target_filename: target_filename,
                                                        blobTransferCallback: blobTransferCallback,
                                                        CancellationToken.None, data);
