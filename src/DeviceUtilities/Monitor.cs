@@ -320,12 +320,12 @@ namespace MellaZa.DeviceUtilities
                 serialnumber = serialnumber.Trim().ToUpper();
 
                 // The verbose row is deleted only if the basic row was deleted, and the result
-                // reports the second delete. Both deletes go to the basic device table name, using
-                // the two different partition keys.
+                // reports the second delete. Each delete goes to its own table: the basic row to
+                // the basic device table, the verbose row to the verbose device table.
                 success = await AzureTable.DeleteEntity(new Azure.Data.Tables.TableClient(connection_string, new BasicDeviceInformation().GetTableName()), new BasicDeviceInformation().ToEntity().PartitionKey, serialnumber);
                 if (success)
                 {
-                    success = await AzureTable.DeleteEntity(new Azure.Data.Tables.TableClient(connection_string, new BasicDeviceInformation().GetTableName()), new DeviceInformation().ToEntity().PartitionKey, serialnumber);
+                    success = await AzureTable.DeleteEntity(new Azure.Data.Tables.TableClient(connection_string, new DeviceInformation().GetTableName()), new DeviceInformation().ToEntity().PartitionKey, serialnumber);
                 }
             }
 
