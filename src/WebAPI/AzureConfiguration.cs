@@ -13,7 +13,7 @@ namespace MellaZa.WebAPI
         /// </summary>
         public static async Task<Dictionary<string, string>> GetConfigutationAsync(params string[] keynames)
         {
-            string url = @"https://api.config-service.example/api/SGConfigStore?code=YOUR_FUNCTION_KEY&key=";
+            string url = Environment.GetEnvironmentVariable("SGCONFIGSTORE_URL") ?? @"https://api.config-service.example/api/SGConfigStore?code=YOUR_FUNCTION_KEY&key=";
 
             url += string.Join(",", keynames);
 

@@ -12,7 +12,7 @@ namespace MellaZa.WebAPI.DeviceUtilities
 {
     public static class Monitor
     {
-        private static string _domain = "device-monitor.example";
+        private static string _domain = Environment.GetEnvironmentVariable("DEVICE_MONITOR_DOMAIN") ?? "device-monitor.example";
 
         /// <summary>
         /// Always returns an object: on any failure it is the preset Success=false, 404 message

@@ -10,7 +10,7 @@ namespace MellaZa.WebAPI.Legacy
 {
     public class Monitor
     {
-        private static string _host = "legacy-monitor.example";
+        private static string _host = Environment.GetEnvironmentVariable("LEGACY_MONITOR_HOST") ?? "legacy-monitor.example";
 
         /// <summary>
         /// Returns the decrypted reply, or an empty string when the request or read fails.
