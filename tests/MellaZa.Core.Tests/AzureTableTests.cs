@@ -5,12 +5,12 @@ namespace MellaZa.Tests
 {
     public class AzureTableTests
     {
-        static TableClient Client() => CreateAzureTableClient("UseDevelopmentStorage=true", SafeGuard.Core.Utilities.WebAPI.TableStorage.GetTableName());
+        static async Task<TableClient> Client() => CreateAzureTableClient(await WebAPI.Common.GetTableConnectionString(), SafeGuard.Core.Utilities.WebAPI.TableStorage.GetTableName());
 
         [Fact]
         public async Task Rows_are_written_read_listed_and_deleted()
         {
-            var client = Client();
+            var client = await Client();
             string partition = Unique.Name("part-");
             Assert.NotNull(await InsertOrUpdateEntityAsync(client, new SafeGuardSettingsEntity(partition, "a", "one")));
             Assert.NotNull(await InsertOrUpdateEntityAsync(client, new SafeGuardSettingsEntity(partition, "b", "two")));
@@ -29,20 +29,20 @@ namespace MellaZa.Tests
         [Fact]
         public async Task Missing_rows_and_failed_calls_give_null_false_or_empty()
         {
-            var client = Client();
+            var client = await Client();
             string partition = Unique.Name("part-");
             Assert.Null(GetEntity(client, partition, "none"));
             Assert.Null(await GetEntityAsync(client, partition, "none"));
             Assert.Null(await GetEntityAsyncOLD(client, partition, "none"));
             Assert.False(await DeleteEntity(client, partition, "none"));
             Assert.Null(await InsertOrUpdateEntityAsync(null, new SafeGuardSettingsEntity(partition, "a", "x")));
-            Assert.Empty(GetAllRows(CreateAzureTableClient("UseDevelopmentStorage=true", "NoSuchTable" + partition.Substring(5)), partition));
+            Assert.Empty(GetAllRows(CreateAzureTableClient(await WebAPI.Common.GetTableConnectionString(), "NoSuchTable" + partition.Substring(5)), partition));
         }
 
         [Fact]
         public async Task Rows_older_than_the_age_are_deleted()
         {
-            var client = Client();
+            var client = await Client();
             string partition = Unique.Name("part-");
             await InsertOrUpdateEntityAsync(client, new SafeGuardSettingsEntity(partition, "a", "1"));
             await InsertOrUpdateEntityAsync(client, new SafeGuardSettingsEntity(partition, "b", "2"));

@@ -5,12 +5,12 @@ namespace MellaZa.Tests
 {
     public class BlobTests
     {
-        static BlobContainerClient Container() => AzureBlobs.GetBlobContainer("UseDevelopmentStorage=true", "pushnotificationdata");
+        static async Task<BlobContainerClient> Container() => AzureBlobs.GetBlobContainer(await WebAPI.Common.GetBlobConnectionString(), Email.GetContainerName());
 
         [Fact]
         public async Task Blobs_are_uploaded_listed_read_and_deleted()
         {
-            var container = Container();
+            var container = await Container();
             string prefix = Unique.Name("blob-").ToLowerInvariant();
             string url = AzureBlobs.UploadBinaryFile(container, prefix + "-a.bin", new byte[] { 1, 2, 3 });
             Assert.Equal(container.Uri + "/" + prefix + "-a.bin", url);
@@ -32,7 +32,7 @@ namespace MellaZa.Tests
         [Fact]
         public async Task Transfers_report_progress_to_completion_and_missing_files_report_failure()
         {
-            var container = Container();
+            var container = await Container();
             string name = Unique.Name("xfer-").ToLowerInvariant() + ".bin";
             byte[] payload = Encoding.ASCII.GetBytes(new string('x', 3 * 1024 * 1024 + 100));
             var reports = new List<(int, bool)>();
@@ -62,7 +62,7 @@ namespace MellaZa.Tests
         [Fact]
         public async Task A_file_upload_calls_back_with_the_bytes_sent()
         {
-            var container = Container();
+            var container = await Container();
             string source = Path.GetTempFileName();
             File.WriteAllBytes(source, new byte[5000]);
             string name = Unique.Name("file-").ToLowerInvariant() + ".bin";
