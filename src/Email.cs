@@ -223,7 +223,7 @@ namespace MellaZa
             {
                 string url = keys[key]; // no params in URL - all data in JSON body
                 var method = new HttpMethod("POST");
-                var request = new HttpRequestMessage(method,url);
+                using var request = new HttpRequestMessage(method,url);
                 EmailData ed = new EmailData();
                 ed.sendto = sendto;
                 ed.subject = subject;
@@ -231,24 +231,24 @@ namespace MellaZa
                 ed.bhead = message_header;
                 ed.bmess = message_body;
                 string postData = Newtonsoft.Json.JsonConvert.SerializeObject(ed);
-                // ASCII encoding replaces non-ASCII characters in subject or body with '?'.
-                var data = Encoding.ASCII.GetBytes(postData);
+                var data = Encoding.UTF8.GetBytes(postData);
                 var byte_content = new ByteArrayContent(data);
                 byte_content.Headers.ContentType = new System.Net.Http.Headers.MediaTypeHeaderValue("application/json");
-                // A new HttpClient is created for each email and never disposed.
-                HttpClient httpclient = new HttpClient();
+                // A new HttpClient is created for each email and disposed with its response when
+                // the send is done.
+                using HttpClient httpclient = new HttpClient();
                 request.Content = byte_content;
                 HttpResponseMessage? response = null;
                 try
                 {
-                    // A send exception is caught and dropped, so result stays "ERROR" and the
-                    // caller reports failure without the reason.
+                    // A send exception leaves result as "ERROR" and its reason in the last error.
                     response = await httpclient.SendAsync(request);
                 }
                 catch (Exception ex) 
                 {
-                   string m = ex.Message;
+                   _last_error = ex.Message;
                 }
+                using HttpResponseMessage? owned_response = response;
                 try
                 {
                     if (response != null && response.StatusCode == HttpStatusCode.OK)

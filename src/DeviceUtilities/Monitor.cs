@@ -59,11 +59,10 @@ namespace MellaZa.DeviceUtilities
                     device.ErrorMessage = DeviceInformation.GetErrorPrefix() + "POST, Failed To Update Device";
             }
             else
-                device.ErrorMessage = DeviceInformation.GetErrorPrefix() + "POST, Bad Device Data Submitted";
+                device?.ErrorMessage = DeviceInformation.GetErrorPrefix() + "POST, Bad Device Data Submitted";
 
-            // When device is null, this line and the else branch above dereference it, so callers
-            // must pass a non-null device.
-            device.Success    = success;
+            // A null device has nothing to mark, so the call only returns false.
+            device?.Success    = success;
 
             return success;
         }
@@ -404,7 +403,7 @@ namespace MellaZa.DeviceUtilities
                     device_command.ErrorMessage = DeviceInformation.GetErrorPrefix() + "POST, Failed To Update Device Command";
             }
             else
-                device_command.ErrorMessage = DeviceInformation.GetErrorPrefix() + "POST, Bad Device Command Submitted";
+                device_command?.ErrorMessage = DeviceInformation.GetErrorPrefix() + "POST, Bad Device Command Submitted";
 
             return success;
         }

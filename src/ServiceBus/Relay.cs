@@ -100,11 +100,15 @@ namespace MellaZa.ServiceBus
                 if (!retval.ContainsKey(key_host_azure))
                     retval[key_host_azure] = string.Empty;
 
-                _cache[key_keyname] = retval[key_keyname];
-                _cache[key_key] = retval[key_key];
-                _cache[key_host] = retval[key_host];
-                _cache[key_port] = retval[key_port];
-                _cache[key_host_azure] = retval[key_host_azure];
+                // A full new cache replaces the old one in a single assignment, so concurrent
+                // readers never see a dictionary being written or one missing a key.
+                Dictionary<string, string> cache = new Dictionary<string, string>();
+                cache[key_keyname] = retval[key_keyname];
+                cache[key_key] = retval[key_key];
+                cache[key_host] = retval[key_host];
+                cache[key_port] = retval[key_port];
+                cache[key_host_azure] = retval[key_host_azure];
+                _cache = cache;
             }
             return true;
         }
@@ -158,7 +162,7 @@ namespace MellaZa.ServiceBus
 
             string stringToSign = System.Net.WebUtility.UrlEncode(resourceUri) + "\n" + expiry;
 
-            System.Security.Cryptography.HMACSHA256 hmac = new System.Security.Cryptography.HMACSHA256(System.Text.Encoding.UTF8.GetBytes(key));
+            using System.Security.Cryptography.HMACSHA256 hmac = new System.Security.Cryptography.HMACSHA256(System.Text.Encoding.UTF8.GetBytes(key));
             string signature = Convert.ToBase64String(hmac.ComputeHash(System.Text.Encoding.UTF8.GetBytes(stringToSign)));
             string token = string.Format(System.Globalization.CultureInfo.InvariantCulture, "SharedAccessSignature sr={0}&sig={1}&se={2}&skn={3}", System.Net.WebUtility.UrlEncode(resourceUri), System.Net.WebUtility.UrlEncode(signature), expiry, keyName);
             return token;

@@ -66,7 +66,7 @@ namespace MellaZa.WebAPI
         {
             Dictionary<string, string> results     = new Dictionary<string, string>();
 
-            HttpClient                 httpclient  = new HttpClient();
+            using HttpClient           httpclient  = new HttpClient();
 
             string                     data        = string.Empty;
             try

@@ -95,7 +95,7 @@ namespace MellaZa.WebAPI
             U result = default(U);
             try
             {
-                var request = new HttpRequestMessage(method, url);
+                using var request = new HttpRequestMessage(method, url);
                 var buffer = Encoding.UTF8.GetBytes(json);
                 var byte_content = new ByteArrayContent(buffer);
                 byte_content.Headers.ContentType = new MediaTypeHeaderValue("application/json");
@@ -108,7 +108,7 @@ namespace MellaZa.WebAPI
                     foreach (var header in headers) request.Headers.TryAddWithoutValidation(header.Key, header.Value);
                 }
 
-                var httpclient = new HttpClient();
+                using var httpclient = new HttpClient();
                 request.Content = byte_content;
                 HttpResponseMessage response = null;
                 // A transport failure or cancellation is logged and leaves response null, so the
@@ -121,6 +121,7 @@ namespace MellaZa.WebAPI
                 {
                     if (logger != null) logger.Write(Loglevel.Info, "MellaZa.WebAPI.Common", "SendAsJsonAsync", "Error1 : " + ex.Message);
                 }
+                using HttpResponseMessage owned_response = response;
 
                 // Only 200 counts as success; 201, 204 and other 2xx codes fall through to the
                 // default result just like a failure.
@@ -193,8 +194,8 @@ namespace MellaZa.WebAPI
             T result = default(T);
             try
             {
-                var httpclient = new HttpClient();
-                var request = new HttpRequestMessage(HttpMethod.Get, url);
+                using var httpclient = new HttpClient();
+                using var request = new HttpRequestMessage(HttpMethod.Get, url);
 
                 if (headers != null && headers.Count > 0)
                 {
@@ -212,6 +213,7 @@ namespace MellaZa.WebAPI
                 {
                     var message = ex.Message;
                 }
+                using HttpResponseMessage owned_response = response;
 
                 if (response != null && response.StatusCode == System.Net.HttpStatusCode.OK)
                 {
@@ -250,8 +252,8 @@ namespace MellaZa.WebAPI
 
             try
             {
-                var httpclient = new HttpClient();
-                var request = new HttpRequestMessage(HttpMethod.Get, url);
+                using var httpclient = new HttpClient();
+                using var request = new HttpRequestMessage(HttpMethod.Get, url);
 
                 if (headers != null && headers.Count > 0)
                 {
@@ -289,7 +291,7 @@ namespace MellaZa.WebAPI
 
             try
             {
-                var httpclient = new HttpClient();
+                using var httpclient = new HttpClient();
                 var request = new HttpRequestMessage(HttpMethod.Get, url);
 
                 if (headers != null && headers.Count > 0)
@@ -320,7 +322,7 @@ namespace MellaZa.WebAPI
             T result = default(T);
             try
             {
-                var httpclient = new HttpClient();
+                using var httpclient = new HttpClient();
                 if (headers != null && headers.Count > 0)
                 {
                     // DefaultRequestHeaders.Add throws on a duplicate or invalid header, which the
@@ -337,6 +339,7 @@ namespace MellaZa.WebAPI
                 {
                     logger?.Write(Loglevel.Error, ex.Message);
                 }
+                using HttpResponseMessage owned_response = response;
 
                 if (response != null && response.StatusCode == System.Net.HttpStatusCode.OK)
                 {

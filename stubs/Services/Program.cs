@@ -14,7 +14,7 @@ using DeviceMonitor = MellaZa.DeviceUtilities.Monitor;
 var builder = WebApplication.CreateBuilder(args);
 var config = JsonConvert.DeserializeObject<Dictionary<string, string>>(File.ReadAllText(builder.Configuration["config"]!))!;
 string outbox = builder.Configuration["outbox"]!;
-// The clients build their URLs with no port, over HTTP, and over HTTPS for GetBasic.
+// The clients build their URLs with no port, over HTTP, and over HTTPS for GetBasic and postdevice.
 builder.WebHost.ConfigureKestrel(kestrel =>
 {
     kestrel.ListenLocalhost(80);

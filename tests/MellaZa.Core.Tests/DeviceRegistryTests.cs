@@ -54,6 +54,7 @@ namespace MellaZa.Tests
             Assert.False(verbose.Success);
             Assert.Equal("[ERROR] Serial Number Not Found", verbose.ErrorMessage);
             Assert.False(Monitor.DeleteDevice(Unique.Name("NONE-")));
+            Assert.False(await Monitor.AddUpdateDeviceAsync_internal(null));
         }
 
         [Fact]
@@ -116,6 +117,7 @@ namespace MellaZa.Tests
             Assert.True(await Monitor.DeleteDeviceCommandAsync(serial));
             Assert.False(Monitor.GetDeviceCommand(serial, stealth: true).Success);
             Assert.False(Monitor.GetDeviceCommand("").Success);
+            Assert.False(await Monitor.AddUpdateDeviceCommandAsync(null));
         }
     }
 }

@@ -75,6 +75,35 @@ namespace MellaZa.Tests
         }
 
         [Fact]
+        public async Task Each_call_closes_its_connection_when_done()
+        {
+            var server = new TcpListener(IPAddress.Loopback, 0);
+            server.Start();
+            string url = $"http://127.0.0.1:{((IPEndPoint)server.LocalEndpoint).Port}/";
+            var calls = new Func<Task>[]
+            {
+                () => Common.PostAsJsonAsync<Echo, Echo>(url, new Echo()),
+                () => Common.GetAsJsonAsync<Echo>(url),
+                async () => (await Common.GetAsStreamAsync(url)).Dispose(),
+                () => Common.GetByteArrayAsync(url),
+                () => Common.DeleteAsync<Echo>(url),
+            };
+            foreach (var call in calls)
+            {
+                Task done = call();
+                using TcpClient connection = await server.AcceptTcpClientAsync();
+                NetworkStream stream = connection.GetStream();
+                var buffer = new byte[65536];
+                await stream.ReadAsync(buffer);
+                await stream.WriteAsync(Encoding.ASCII.GetBytes("HTTP/1.1 200 OK\r\nContent-Type: application/json\r\nContent-Length: 2\r\n\r\n{}"));
+                await done;
+                var closed = Task.Run(async () => { while (await stream.ReadAsync(buffer) > 0) { } });
+                Assert.Same(closed, await Task.WhenAny(closed, Task.Delay(TimeSpan.FromSeconds(5))));
+            }
+            server.Stop();
+        }
+
+        [Fact]
         public async Task A_reply_other_than_200_or_no_server_gives_the_default()
         {
             Assert.Null(await Common.PostAsJsonAsync<Echo, Echo>(_url + "missing", new Echo()));

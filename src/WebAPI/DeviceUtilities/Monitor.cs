@@ -30,7 +30,7 @@ namespace MellaZa.WebAPI.DeviceUtilities
             UriBuilder ub = null;
             try 
             {
-                ub = new UriBuilder(Uri.UriSchemeHttp, url);
+                ub = new UriBuilder(Uri.UriSchemeHttps, url);
             }
             catch (Exception) { }
 
@@ -146,13 +146,12 @@ namespace MellaZa.WebAPI.DeviceUtilities
             AzureTable.BasicDeviceInformation device_info_result = new AzureTable.BasicDeviceInformation();
             string data = string.Empty;
 
-            // The serial number is concatenated unescaped, so characters such as & or # alter the
-            // query.
-            string url = _domain + "/api/devices/GetBasic?serialnumber=" + serialnumber + "&access=x&version=x&data=x";
+            // The serial number is URL-encoded, so characters such as & or # stay in its value.
+            string url = _domain + "/api/devices/GetBasic?serialnumber=" + WebUtility.UrlEncode(serialnumber) + "&access=x&version=x&data=x";
             UriBuilder ub = null;
             try
             {
-                // This lookup uses HTTPS while the other endpoints in this class use HTTP.
+                // This lookup and the device update use HTTPS; the other endpoints use HTTP.
                 ub = new UriBuilder(Uri.UriSchemeHttps, url);
             }
             catch (Exception ex) 
@@ -191,7 +190,7 @@ namespace MellaZa.WebAPI.DeviceUtilities
             AzureTable.DeviceInformation device_info_result = new AzureTable.DeviceInformation();
             string data = string.Empty;
 
-            string url = _domain + "/api/devices/GetVerbose?serialnumber=" + serialnumber + "&access=x&version=x&data=x";
+            string url = _domain + "/api/devices/GetVerbose?serialnumber=" + WebUtility.UrlEncode(serialnumber) + "&access=x&version=x&data=x";
             UriBuilder ub = null;
             try
             {

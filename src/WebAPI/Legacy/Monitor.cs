@@ -57,11 +57,18 @@ namespace MellaZa.WebAPI.Legacy
 
             if (s != null)
             {
-                using (var br = new StreamReader(response.GetResponseStream()))
+                try
                 {
-                    result = br.ReadToEnd();
-                    // Decrypt is applied only to a non-empty body; an empty reply stays empty.
-                    if (!string.IsNullOrEmpty(result)) result = DataEncryption.Decrypt(result);
+                    using (var br = new StreamReader(response.GetResponseStream()))
+                    {
+                        result = br.ReadToEnd();
+                        // Decrypt is applied only to a non-empty body; an empty reply stays empty.
+                        if (!string.IsNullOrEmpty(result)) result = DataEncryption.Decrypt(result);
+                    }
+                }
+                catch (Exception)
+                {
+                    result = string.Empty;
                 }
             }
             return result;
