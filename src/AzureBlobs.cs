@@ -141,7 +141,7 @@ namespace MellaZa
             byte[] data = GetBlobAsBinary(container, blob_fileName);
             string strResult = string.Empty;
             if (data.Length > 0)
-                strResult = Encoding.ASCII.GetString(data);
+                strResult = Encoding.UTF8.GetString(data);
             return strResult;
         }
 
@@ -157,12 +157,11 @@ namespace MellaZa
                     dataStream.Write(data, 0, data.Length);
                     dataStream.Position = 0;
 
-                    // The existing blob is deleted before uploading; if the upload then fails, the
-                    // old content is already gone.
-                    blob.DeleteIfExists();
+                    // The upload overwrites an existing blob, so a failed upload leaves the old
+                    // content in place.
                     try
                     {
-                        var uploadedBlob = blob.Upload(dataStream);
+                        var uploadedBlob = blob.Upload(dataStream, overwrite: true);
                         file_url = container.Uri.ToString() + "/" + blob_filename;
                     }
                     catch (Exception fe)
@@ -184,7 +183,8 @@ namespace MellaZa
                 file_url = container.Uri.ToString() + "/" + blob_filename;
                 if (blob != null)
                 {
-                    await blob.DeleteIfExistsAsync();
+                    // Upload options with no conditions overwrite an existing blob, so a failed
+                    // upload leaves the old content in place.
                     BlobUploadOptions options = new BlobUploadOptions();
                     BlobTransferCallbackParams transferCallbackParams = new BlobTransferCallbackParams();
 
@@ -242,8 +242,7 @@ namespace MellaZa
         {
             string url = string.Empty;
             if (string.IsNullOrEmpty(data)) data = "";
-            // ASCII encoding replaces every non-ASCII character with '?' before upload.
-            byte[] text_data = Encoding.ASCII.GetBytes(data);
+            byte[] text_data = Encoding.UTF8.GetBytes(data);
             url = UploadBinaryFile(container, blob_filename, text_data);
             return url;
         }
@@ -282,9 +281,9 @@ namespace MellaZa
                         ProgressHandler = progress_handler
                     };
                     var blob = container.GetBlobClient(target_filename);
-                    // The upload is started but not awaited, so true means only that it started;
-                    // failures after this point never reach the catch or the caller.
-                    blob.UploadAsync(source_path, options);
+                    // The upload runs to its end here, so true means it succeeded and a failure
+                    // reaches the catch.
+                    blob.Upload(source_path, options);
                     success = true;
                 }
                 catch (Exception)
@@ -347,28 +346,26 @@ namespace MellaZa
                     test = "get length ok";
 
                     BlobDownloadToOptions options = new BlobDownloadToOptions();
-                    // BlobProgress is built even when the callback is null; its Report checks for
-                    // null, but the error paths below call the callback directly.
+                    // BlobProgress is built even when the callback is null; its Report and the
+                    // error paths below check for null.
                     options.ProgressHandler = new BlobProgress(transferCallbackParams, blobTransferCallback);
                     test = "options handler ok";
 
                     Response r = blob.DownloadTo(target_filename, options, ct);
                     test = "blob downloadok";
-                    // A failed response marks Error for the caller, yet success is still set to
-                    // true below.
+                    // A failed response marks Error for the caller and reports failure.
                     if (r.IsError)
                     {
                         transferCallbackParams.Error = true;
-                        blobTransferCallback(transferCallbackParams);
+                        blobTransferCallback?.Invoke(transferCallbackParams);
                     }
                       
-                    success = true;
+                    success = !r.IsError;
                 }
                 catch (Exception exp)
                 {
                     transferCallbackParams.Error = true;
-                    // blobTransferCallback is called without a null check here.
-                    blobTransferCallback(transferCallbackParams);
+                    blobTransferCallback?.Invoke(transferCallbackParams);
                     string msg = exp.Message;
                     
                 }

@@ -127,8 +127,15 @@ namespace MellaZa.Video
                         var clip_json = clip.FromContentJSON(content);
                         if (clip_json == null)
                         {
-                            clip.ParseFileContents(content);
-                            clips.Add(clip);
+                            // An index that does not parse is skipped, not the whole listing.
+                            try
+                            {
+                                clip.ParseFileContents(content);
+                                clips.Add(clip);
+                            }
+                            catch (Exception)
+                            {
+                            }
                         }
                         else
                             clips.Add(clip_json);

@@ -1,5 +1,6 @@
 using System.Text;
 using Azure.Storage.Blobs;
+using Azure.Storage.Blobs.Specialized;
 
 namespace MellaZa.Tests
 {
@@ -14,13 +15,19 @@ namespace MellaZa.Tests
             string prefix = Unique.Name("blob-").ToLowerInvariant();
             string url = AzureBlobs.UploadBinaryFile(container, prefix + "-a.bin", new byte[] { 1, 2, 3 });
             Assert.Equal(container.Uri + "/" + prefix + "-a.bin", url);
-            Assert.NotEmpty(AzureBlobs.UploadTextFile(container, prefix + "-b.txt", "hello"));
+            Assert.NotEmpty(AzureBlobs.UploadTextFile(container, prefix + "-b.txt", "héllo wörld"));
 
             Assert.Equal(new[] { prefix + "-a.bin", prefix + "-b.txt" }, AzureBlobs.GetBlobs(container, prefix));
             Assert.Equal(new[] { url, container.Uri + "/" + prefix + "-b.txt" }, await AzureBlobs.GetBlobsAsync(container, prefix, false));
             Assert.True(AzureBlobs.BlobExists(container, prefix + "-a.bin"));
             Assert.Equal(new byte[] { 1, 2, 3 }, AzureBlobs.GetBlobAsBinary(container, "some/folder/" + prefix + "-a.bin"));
-            Assert.Equal("hello", AzureBlobs.GetBlobAsText(container, prefix + "-b.txt"));
+            Assert.Equal("héllo wörld", AzureBlobs.GetBlobAsText(container, prefix + "-b.txt"));
+
+            var lease = container.GetBlobClient(prefix + "-a.bin").GetBlobLeaseClient();
+            lease.Acquire(TimeSpan.FromSeconds(15));
+            Assert.Equal("", AzureBlobs.UploadBinaryFile(container, prefix + "-a.bin", new byte[] { 9 }));
+            lease.Release();
+            Assert.Equal(new byte[] { 1, 2, 3 }, AzureBlobs.GetBlobAsBinary(container, prefix + "-a.bin"));
 
             Assert.True(AzureBlobs.DeleteBlob(container, prefix + "-a.bin"));
             Assert.True(await AzureBlobs.DeleteBlobAsync(container, prefix + "-b.txt"));
@@ -55,8 +62,10 @@ namespace MellaZa.Tests
             reports.Clear();
             Assert.False(await AzureBlobs.DownloadBinaryFile(container, name + ".missing", target, callback, CancellationToken.None));
             Assert.True(last.Error);
+            Assert.False(await AzureBlobs.DownloadBinaryFile(container, name + ".missing", target, null, CancellationToken.None));
             Assert.False(File.Exists(target));
             Assert.Equal("", await AzureBlobs.UploadBinaryFile(container, "/no/such/file.bin", null, name, null, callback));
+            Assert.Equal(payload.Length, AzureBlobs.GetBlobAsBinary(container, name).Length);
         }
 
         [Fact]
@@ -75,6 +84,7 @@ namespace MellaZa.Tests
             Assert.Equal(container.Uri + "/" + name, progress.FileURL);
             for (int i = 0; i < 50 && !AzureBlobs.BlobExists(container, name); i++) await Task.Delay(100);
             Assert.Equal(5000, AzureBlobs.GetBlobAsBinary(container, name).Length);
+            Assert.False(new AzureBlobs().UploadFile(AzureBlobs.GetBlobContainer(await WebAPI.Common.GetBlobConnectionString(), "no-such-container"), source, name, null));
             File.Delete(source);
         }
 

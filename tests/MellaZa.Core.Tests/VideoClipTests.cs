@@ -19,6 +19,7 @@ namespace MellaZa.Tests
             Assert.NotEmpty(UploadTextFile(lines, "3\nGate\nhttps://media.example/c1.mp4\nhttps://media.example/c1.jpg\nyard\n12 MB"));
             Assert.NotEmpty(await UploadAsync("{\"CameraID\":4,\"CameraName\":\"Door\",\"URL\":\"https://media.example/c2.mp4\",\"GroupName\":\"porch\",\"ClipSize\":\"5 MB\"}", json));
             Assert.NotEmpty(Upload(new byte[] { 0x31 }, recording));
+            Assert.NotEmpty(UploadTextFile(IndexName(serial, "clipready", start.AddMinutes(3), 5), "three\nGate\nu\ni"));
 
             var clips = GetClipIndexes(serial).OrderBy(c => c.StartTime).ToList();
 
@@ -29,7 +30,7 @@ namespace MellaZa.Tests
             Assert.True(clips[2].InProgress);
             Assert.Equal(-1, clips[2].CameraID);
             Assert.Equal(new[] { "yard", "porch", null }, await GetGroupNamesAsync(serial));
-            Assert.Equal(3, GetClipIndexesUrl(serial).Count);
+            Assert.Equal(4, GetClipIndexesUrl(serial).Count);
             Assert.Contains(GetAllClipIndexesUrl(), u => u.EndsWith("/" + lines));
             Assert.StartsWith("3\nGate", GetClipIndexContents(lines));
         }
