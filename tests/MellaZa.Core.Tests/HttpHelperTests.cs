@@ -94,7 +94,7 @@ namespace MellaZa.Tests
                 using TcpClient connection = await server.AcceptTcpClientAsync();
                 NetworkStream stream = connection.GetStream();
                 var buffer = new byte[65536];
-                await stream.ReadAsync(buffer);
+                Assert.True(await stream.ReadAsync(buffer) > 0);
                 await stream.WriteAsync(Encoding.ASCII.GetBytes("HTTP/1.1 200 OK\r\nContent-Type: application/json\r\nContent-Length: 2\r\n\r\n{}"));
                 await done;
                 var closed = Task.Run(async () => { while (await stream.ReadAsync(buffer) > 0) { } });
