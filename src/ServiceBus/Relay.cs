@@ -100,15 +100,10 @@ namespace MellaZa.ServiceBus
                 if (!retval.ContainsKey(key_host_azure))
                     retval[key_host_azure] = string.Empty;
 
-                // A full new cache replaces the old one in a single assignment, so concurrent
-                // readers never see a dictionary being written or one missing a key.
-                Dictionary<string, string> cache = new Dictionary<string, string>();
-                cache[key_keyname] = retval[key_keyname];
-                cache[key_key] = retval[key_key];
-                cache[key_host] = retval[key_host];
-                cache[key_port] = retval[key_port];
-                cache[key_host_azure] = retval[key_host_azure];
-                _cache = cache;
+                // The fetched values, every key now present, replace the cache in a single
+                // assignment, so concurrent readers never see a dictionary being written or one
+                // missing a key.
+                _cache = retval;
             }
             return true;
         }
