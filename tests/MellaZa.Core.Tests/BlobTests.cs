@@ -75,14 +75,13 @@ namespace MellaZa.Tests
             string source = Path.GetTempFileName();
             File.WriteAllBytes(source, new byte[5000]);
             string name = Unique.Name("file-").ToLowerInvariant() + ".bin";
-            var done = new TaskCompletionSource<AzureBlobs.BlobUploadProgress>();
+            // Reports arrive on the thread pool and share one state object, so the completing
+            // report is copied when it is seen.
+            var done = new TaskCompletionSource<(long, int, object, string)>();
 
-            Assert.True(new AzureBlobs().UploadFile(container, source, name, p => { if (p.Complete) done.TrySetResult(p); }, "state"));
+            Assert.True(new AzureBlobs().UploadFile(container, source, name, p => { if (p.Complete) done.TrySetResult((p.CurrentBytes, p.PercentageComplete, p.State, p.FileURL)); }, "state"));
 
-            var progress = await done.Task.WaitAsync(TimeSpan.FromSeconds(30));
-            Assert.Equal((5000L, 100, (object)"state"), (progress.CurrentBytes, progress.PercentageComplete, progress.State));
-            Assert.Equal(container.Uri + "/" + name, progress.FileURL);
-            for (int i = 0; i < 50 && !AzureBlobs.BlobExists(container, name); i++) await Task.Delay(100);
+            Assert.Equal((5000L, 100, (object)"state", container.Uri + "/" + name), await done.Task.WaitAsync(TimeSpan.FromSeconds(30)));
             Assert.Equal(5000, AzureBlobs.GetBlobAsBinary(container, name).Length);
             Assert.False(new AzureBlobs().UploadFile(AzureBlobs.GetBlobContainer(await WebAPI.Common.GetBlobConnectionString(), "no-such-container"), source, name, null));
             File.Delete(source);
