@@ -108,25 +108,25 @@ namespace MellaZa
                 // dropped and the blob is looked up at the container root.
                 blob_fileName = Path.GetFileName(blob_fileName);
                 BlobClient blob = container.GetBlobClient(blob_fileName);
-                BlobDownloadInfo bounceMissem = null;
+                BlobDownloadInfo download = null;
                 // Any download failure, including a missing blob, is swallowed and leaves the
                 // download info null, which falls through to an empty array.
                 try
                 {
-                    bounceMissem = blob?.Download();
+                    download = blob?.Download();
                 }
                 catch (Exception)
                 { }
 
                 // A zero-length blob, like a failed download, yields a zero-length array, so
                 // callers cannot tell an empty blob from a missing one.
-                if (bounceMissem?.ContentLength > 0)
+                if (download?.ContentLength > 0)
                 {
                     // The stream is pre-sized to the content length but CopyTo writes from
                     // position 0 over that buffer; ToArray then returns the full length. The cast
                     // to int limits this path to blobs under 2 GiB.
-                    stream = new MemoryStream(new byte[(int)bounceMissem.ContentLength]);
-                    bounceMissem.Content.CopyTo(stream);
+                    stream = new MemoryStream(new byte[(int)download.ContentLength]);
+                    download.Content.CopyTo(stream);
                 }
             }
             if (stream != null)

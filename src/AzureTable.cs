@@ -17,7 +17,7 @@ namespace MellaZa
     /// </summary>
     public static class AzureTable
     {
-#region string interface  
+#region DNSRecord
         /// <summary>
         /// One dynamic DNS record per device, stored as JSON in the "dnsrecords" partition of
         /// SGDynDns with the serial number as row key.
@@ -65,7 +65,7 @@ namespace MellaZa
             public string GetTableName() { return "SGDynDns"; }
         }
 #endregion
-#region string interface  
+#region DyDNSSettings
         /// <summary>
         /// Service-wide dynamic DNS settings: a single row, partition "system_settings" and row
         /// "settings", in the same SGDynDns table as the per-device records.

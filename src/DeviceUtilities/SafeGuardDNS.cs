@@ -12,11 +12,11 @@ namespace MellaZa.DeviceUtilities
         public static async Task<List<AzureTable.DNSRecord>> GetAllDNSRecordsAsync()
         {
             string connectionString = await Common.GetTableConnectionString();
-            TableClient _tableClient = new TableClient(connectionString, new AzureTable.DNSRecord().GetTableName());
+            TableClient tableClient = new TableClient(connectionString, new AzureTable.DNSRecord().GetTableName());
             List<AzureTable.DNSRecord> devices = new List<AzureTable.DNSRecord>();
-            if (_tableClient != null)
+            if (tableClient != null)
             {
-                List<AzureTable.SafeGuardSettingsEntity> result = AzureTable.GetAllRows(_tableClient, new AzureTable.DNSRecord().ToEntity().PartitionKey);
+                List<AzureTable.SafeGuardSettingsEntity> result = AzureTable.GetAllRows(tableClient, new AzureTable.DNSRecord().ToEntity().PartitionKey);
                 foreach (AzureTable.SafeGuardSettingsEntity item in result)
                 {
                     devices.Add(new AzureTable.DNSRecord(item));
@@ -33,10 +33,10 @@ namespace MellaZa.DeviceUtilities
         {
             AzureTable.DyDNSSettings? settings = null;
             string connectionString = await Common.GetTableConnectionString();
-            TableClient _tableClient = new TableClient(connectionString, new AzureTable.DyDNSSettings().GetTableName());
-            if (_tableClient != null)
+            TableClient tableClient = new TableClient(connectionString, new AzureTable.DyDNSSettings().GetTableName());
+            if (tableClient != null)
             {
-                AzureTable.SafeGuardSettingsEntity? entity = AzureTable.GetEntity(_tableClient, new AzureTable.DyDNSSettings().ToEntity().PartitionKey, new AzureTable.DyDNSSettings().ToEntity().RowKey);
+                AzureTable.SafeGuardSettingsEntity? entity = AzureTable.GetEntity(tableClient, new AzureTable.DyDNSSettings().ToEntity().PartitionKey, new AzureTable.DyDNSSettings().ToEntity().RowKey);
                 if (entity != null)
                     settings = new AzureTable.DyDNSSettings(entity);
             }
@@ -54,9 +54,9 @@ namespace MellaZa.DeviceUtilities
             AzureTable.SafeGuardSettingsEntity? entity = settings.ToEntity();
             if (entity != null)
             {
-                TableClient _tableClient = new TableClient(connectionString, new AzureTable.DyDNSSettings().GetTableName());
-                if (_tableClient != null)
-                    entity = await AzureTable.InsertOrUpdateEntityAsync(_tableClient, entity);
+                TableClient tableClient = new TableClient(connectionString, new AzureTable.DyDNSSettings().GetTableName());
+                if (tableClient != null)
+                    entity = await AzureTable.InsertOrUpdateEntityAsync(tableClient, entity);
 
                 success = entity != null;
             }
@@ -69,9 +69,9 @@ namespace MellaZa.DeviceUtilities
             AzureTable.SafeGuardSettingsEntity? entity = record.ToEntity();
             if (entity != null)
             {
-                TableClient _tableClient = new TableClient(connectionString, new AzureTable.DNSRecord().GetTableName());
-                if (_tableClient != null)
-                    entity = await AzureTable.InsertOrUpdateEntityAsync(_tableClient, entity);
+                TableClient tableClient = new TableClient(connectionString, new AzureTable.DNSRecord().GetTableName());
+                if (tableClient != null)
+                    entity = await AzureTable.InsertOrUpdateEntityAsync(tableClient, entity);
 
                 success = entity != null;
             }
@@ -86,10 +86,10 @@ namespace MellaZa.DeviceUtilities
         {
             AzureTable.DNSRecord? record = null;
             string connectionString = await Common.GetTableConnectionString();
-            TableClient _tableClient = new TableClient(connectionString, new AzureTable.DNSRecord().GetTableName());
-            if (_tableClient != null)
+            TableClient tableClient = new TableClient(connectionString, new AzureTable.DNSRecord().GetTableName());
+            if (tableClient != null)
             {
-                AzureTable.SafeGuardSettingsEntity? entity = AzureTable.GetEntity(_tableClient, new AzureTable.DNSRecord().ToEntity().PartitionKey, serial_number);
+                AzureTable.SafeGuardSettingsEntity? entity = AzureTable.GetEntity(tableClient, new AzureTable.DNSRecord().ToEntity().PartitionKey, serial_number);
                 if (entity != null)
                     record = new AzureTable.DNSRecord(entity);
             }

@@ -17,7 +17,7 @@ namespace MellaZa.WebAPI
 
             url += string.Join(",", keynames);
 
-            return await _PostJSONAzureFunction(url);
+            return await _GetJSONAzureFunction(url);
         }
 
         public static Dictionary<string, string> GetConfigutation(params string[] keynames)
@@ -62,7 +62,7 @@ namespace MellaZa.WebAPI
         /// Any HTTP or parse failure is swallowed and yields an empty dictionary. The result is
         /// null only if the body deserializes to a JSON null.
         /// </summary>
-        private static async Task<Dictionary<string, string>> _PostJSONAzureFunction(string url)
+        private static async Task<Dictionary<string, string>> _GetJSONAzureFunction(string url)
         {
             Dictionary<string, string> results     = new Dictionary<string, string>();
 

@@ -74,7 +74,7 @@ namespace MellaZa.WebAPI
             return await SendAsJsonAsync<T, U>(url, method, data, CancellationToken.None, headers, logger);
         }
 
-        private static Newtonsoft.Json.JsonSerializerSettings _SetMicrosftDateFormatSettings()
+        private static Newtonsoft.Json.JsonSerializerSettings _SetMicrosoftDateFormatSettings()
         {
             Newtonsoft.Json.JsonSerializerSettings microsoftDateFormatSettings = new Newtonsoft.Json.JsonSerializerSettings
             {
