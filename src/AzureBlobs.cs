@@ -47,7 +47,6 @@ namespace MellaZa
             List<string> blob_uri = new List<string>();
             if (container != null)
             {
-                var blobItems = container.GetBlobsAsync(prefix: prefix_filter);
                 // Call the listing operation and enumerate the result segment.
                 var blobitems_pages = container.GetBlobsAsync(prefix: prefix_filter).AsPages();
                 await foreach (Page<BlobItem> page in blobitems_pages)
@@ -161,10 +160,10 @@ namespace MellaZa
                     // content in place.
                     try
                     {
-                        var uploadedBlob = blob.Upload(dataStream, overwrite: true);
+                        blob.Upload(dataStream, overwrite: true);
                         file_url = container.Uri.ToString() + "/" + blob_filename;
                     }
-                    catch (Exception fe)
+                    catch (Exception)
                     { }
                 }
 
@@ -228,7 +227,7 @@ namespace MellaZa
                             await blob.UploadAsync(source_filename, options);
                         }
                     }
-                    catch (Exception fe)
+                    catch (Exception)
                     {
                         file_url = String.Empty;
                     }
@@ -326,7 +325,6 @@ namespace MellaZa
             if (container != null)
             {
                 BlobTransferCallbackParams transferCallbackParams = new BlobTransferCallbackParams();
-                string test = "start";
                 try
                 {
                     transferCallbackParams.SourceFilename = blob_filename;
@@ -336,23 +334,18 @@ namespace MellaZa
                     transferCallbackParams.TragetFilename = target_filename;
 
                     BlobClient blob = container.GetBlobClient(blob_filename);
-                    test = "blobclient ok";
                     // GetProperties throws when the blob is missing, which lands in the catch and
                     // reports an error through the callback.
                     Response<BlobProperties> properties = blob.GetProperties();
-                    test = "blob prperties ok";
 
                     transferCallbackParams.FileSize = properties.Value.ContentLength;
-                    test = "get length ok";
 
                     BlobDownloadToOptions options = new BlobDownloadToOptions();
                     // BlobProgress is built even when the callback is null; its Report and the
                     // error paths below check for null.
                     options.ProgressHandler = new BlobProgress(transferCallbackParams, blobTransferCallback);
-                    test = "options handler ok";
 
                     Response r = blob.DownloadTo(target_filename, options, ct);
-                    test = "blob downloadok";
                     // A failed response marks Error for the caller and reports failure.
                     if (r.IsError)
                     {
@@ -362,12 +355,10 @@ namespace MellaZa
                       
                     success = !r.IsError;
                 }
-                catch (Exception exp)
+                catch (Exception)
                 {
                     transferCallbackParams.Error = true;
                     blobTransferCallback?.Invoke(transferCallbackParams);
-                    string msg = exp.Message;
-                    
                 }
             }
             return success;

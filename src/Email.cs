@@ -97,7 +97,6 @@ namespace MellaZa
         private static async Task<string> _SendEmail(string sendto, string subject, string message_header, string message_body, string imagedata_filename)
         {
             string result = "ERROR";
-            Dictionary<string, List<int>> camera_id_lists = new Dictionary<string, List<int>>();
             string key = "PUSHEMAIL_URL";
             Dictionary<string, string> keys = await AzureConfiguration.GetConfigutationAsync(new string[] { key });
             if (keys.Count > 0)
@@ -151,7 +150,6 @@ namespace MellaZa
         private static async Task<string> _SendEmailPOST_OLD(string sendto, string subject, string message_header, string message_body, string imagedata_url)
         {
             string result = "ERROR";
-            Dictionary<string, List<int>> camera_id_lists = new Dictionary<string, List<int>>();
             string key = "PUSHEMAIL_URL";
             Dictionary<string, string> keys = await AzureConfiguration.GetConfigutationAsync(new string[] { key });
             if (keys.Count > 0)
@@ -216,7 +214,6 @@ namespace MellaZa
         private static async Task<string> _SendEmailPOST(string sendto, string subject, string message_header, string message_body, string imagedata_url)
         {
             string result = "ERROR";
-            Dictionary<string, List<int>> camera_id_lists = new Dictionary<string, List<int>>();
             string key = "PUSHEMAIL_URL";
             Dictionary<string, string> keys = await AzureConfiguration.GetConfigutationAsync(new string[] { key });
             if (keys.Count > 0)
@@ -254,7 +251,7 @@ namespace MellaZa
                     if (response != null && response.StatusCode == HttpStatusCode.OK)
                         result = await response.Content.ReadAsStringAsync();
                 }
-                catch (Exception ex) 
+                catch (Exception) 
                 {
                     
                 }

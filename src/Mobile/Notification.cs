@@ -179,9 +179,8 @@ namespace MellaZa.Mobile
         /// <returns>A Dictionary of formatted Blobs or a zero length dictionary.</returns>
         public static async Task<Dictionary<string, List<int>>> GetDateIndex(string deviceid, string serialnumber)
         {
-            Dictionary<string, List<int>> table = new();
             List<string> data = await GetIndexes(deviceid, serialnumber);
-            table = _ParseDateTable(data);
+            Dictionary<string, List<int>> table = _ParseDateTable(data);
             return table;
         }
         /// <summary>
@@ -191,9 +190,8 @@ namespace MellaZa.Mobile
         /// <returns>A list of serial numbers or an empty list.</returns>
         public static async Task<List<string>> GetSerialIndex(string deviceid)
         {
-            List<string> table = new();
             List<string> data = await GetIndexes(deviceid, string.Empty);
-            table = _ParseSerialTable(data);
+            List<string> table = _ParseSerialTable(data);
             return table;
         }
         static List<string> _ParseSerialTable(List<string> blobs)

@@ -414,7 +414,7 @@ namespace MellaZa.Video
                     var blob = container.GetBlobClient(filename);
                     // This is a blocking call inside an async method; only its success matters,
                     // the properties are discarded.
-                    var properties = blob.GetProperties();
+                    blob.GetProperties();
                     exists = true;
                 }
                 catch

@@ -209,9 +209,8 @@ namespace MellaZa.WebAPI
                 {
                     response = await httpclient.SendAsync(request);
                 }
-                catch (Exception ex)
+                catch (Exception)
                 {
-                    var message = ex.Message;
                 }
                 using HttpResponseMessage owned_response = response;
 
@@ -272,9 +271,8 @@ namespace MellaZa.WebAPI
                 {
                     stream = await httpclient.GetStreamAsync(url);
                 }
-                catch (Exception ex)
+                catch (Exception)
                 {
-                    var message = ex.Message;
                 }
             }
             catch { }
@@ -307,9 +305,8 @@ namespace MellaZa.WebAPI
                 {
                     data = await httpclient.GetByteArrayAsync(url);
                 }
-                catch (Exception ex)
+                catch (Exception)
                 {
-                    var message = ex.Message;
                 }
             }
             catch { }

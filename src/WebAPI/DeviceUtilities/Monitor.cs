@@ -144,7 +144,6 @@ namespace MellaZa.WebAPI.DeviceUtilities
         public static async Task<AzureTable.BasicDeviceInformation> GetDeviceBasicAsync(string serialnumber, ILogger logger = null)
         {
             AzureTable.BasicDeviceInformation device_info_result = new AzureTable.BasicDeviceInformation();
-            string data = string.Empty;
 
             // The serial number is URL-encoded, so characters such as & or # stay in its value.
             string url = _domain + "/api/devices/GetBasic?serialnumber=" + WebUtility.UrlEncode(serialnumber) + "&access=x&version=x&data=x";
@@ -188,7 +187,6 @@ namespace MellaZa.WebAPI.DeviceUtilities
         public static async Task<AzureTable.DeviceInformation> GetDeviceVerboseAsync(string serialnumber, ILogger logger = null)
         {
             AzureTable.DeviceInformation device_info_result = new AzureTable.DeviceInformation();
-            string data = string.Empty;
 
             string url = _domain + "/api/devices/GetVerbose?serialnumber=" + WebUtility.UrlEncode(serialnumber) + "&access=x&version=x&data=x";
             UriBuilder ub = null;
