@@ -48,7 +48,7 @@ namespace MellaZa.LegacyDataEncryption
                         else
                             ch = ((char)val).ToString();
 
-                        if (ch!.Length == 1)
+                        if (ch.Length == 1)
                         {
                             if (val > 90 && val < 97)
                             {

@@ -214,7 +214,6 @@ namespace MellaZa.Mobile
         }
         static Dictionary<string, List<int>> _ParseDateTable(List<string> blobs)
         {
-            string date_string_format = "yyyy-MM-dd-HH-mm-ss-fff";
             List<DateTime> dates = new();
 
             foreach (var blob in blobs)
@@ -227,7 +226,7 @@ namespace MellaZa.Mobile
                         if (name[2].EndsWith(".txt"))
                             name[2] = name[2].Replace(".txt", string.Empty);
 
-                        DateTime dt = DateTime.ParseExact(name[2], date_string_format, null);
+                        DateTime dt = DateTime.ParseExact(name[2], Common.DATETIME_FILE_FORMAT, null);
                         dates.Add(dt);
                     }
                 }
